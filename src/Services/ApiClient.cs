@@ -21,7 +21,7 @@ namespace VPNxMAUI01x02.Services
             // rather than returning null.
             _http = new HttpClient
             {
-                BaseAddress = new Uri(BaseUrl),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("VPN_API_URL") ?? BaseUrl),
                 Timeout = TimeSpan.FromSeconds(15)
             };
         }

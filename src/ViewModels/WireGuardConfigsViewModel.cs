@@ -47,8 +47,19 @@ public class WireGuardConfigsViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(HasConfigs));
     }
 
-    private static void SelectConfig(WireGuardConfig config)
+    /// <summary>
+    /// A config the tunnel rejects is reported instead of bringing the app down.
+    /// </summary>
+    private async void SelectConfig(WireGuardConfig config)
     {
+        try
+        {
+            await _proxy.StartAsync(config);
+        }
+        catch (Exception ex)
+        {
+            await Shell.Current.DisplayAlert("连接失败", ex.Message, "确定");
+        }
     }
 
     private static async Task AddConfigAsync()
