@@ -105,10 +105,11 @@ public sealed partial class AppHost
         Ui.Invoke(Animations.ForgetLoops);
         while (true)
         {
+            var settled = Ui.Invoke(() => Ui.QueueEmpty && !Animations.FinishAll() && Ui.QueueEmpty
+                && Ui.Operations <= Dialogs.Count + Animations.Count);
             if (Ui.Crash is { } crash)
                 throw new InvalidOperationException("应用崩溃", crash);
-            if (Ui.Invoke(() => Ui.QueueEmpty && !Animations.FinishAll() && Ui.QueueEmpty
-                    && Ui.Operations <= Dialogs.Count + Animations.Count))
+            if (settled)
                 return;
             if (waited.ElapsedMilliseconds > timeoutMs)
                 throw new TimeoutException($"{timeoutMs} ms 内屏幕没有稳定下来");

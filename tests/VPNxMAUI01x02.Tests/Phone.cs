@@ -23,7 +23,12 @@ sealed class Phone
 
     public static async Task<Phone> StartAsync(string? version = null)
     {
-        if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
+        // FileLogger is process-wide and initialized once, so its folder stays.
+        Directory.CreateDirectory(DataDir);
+        foreach (var file in Directory.GetFiles(DataDir))
+            File.Delete(file);
+        foreach (var dir in Directory.GetDirectories(DataDir).Where(d => Path.GetFileName(d) != "external"))
+            Directory.Delete(dir, true);
         var server = new ApiServer(["--urls", "http://127.0.0.1:0", .. version == null ? Array.Empty<string>() : ["--app-version", version]]);
         await server.App.StartAsync();
         return Boot(server, server.App.Urls.First());
@@ -57,6 +62,25 @@ sealed class Phone
 
     public string LogIn(string username, string password = "secret1") =>
         Type("UsernameEntry", username).Type("PasswordEntry", password).Tap("LoginBtn");
+
+    /// <summary>Signs in a new paid user and connects, allowing the VPN when asked.</summary>
+    public static async Task<Phone> ConnectedAsync(string username)
+    {
+        var phone = await StartAsync();
+        await phone.SignUpAsync(username, paid: true);
+        phone.LogIn(username);
+        if (phone.Tap("开启 闪连").Contains("需要 VPN 权限"))
+            phone.Tap("确定");
+        Assert.Contains("已连接 · 点击断开", phone.Tap("开启 闪连"));
+        return phone;
+    }
+
+    public static void WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            Thread.Sleep(50);
+        Assert.True(condition());
+    }
 
     /// <summary>An account made on the server, and paid for by the test's own call when asked.</summary>
     public async Task SignUpAsync(string username, bool paid = false)
