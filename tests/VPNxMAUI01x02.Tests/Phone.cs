@@ -54,6 +54,13 @@ sealed class Phone
         return Screen;
     }
 
+    public string Back()
+    {
+        Host.Do("back");
+        Host.Settle();
+        return Screen;
+    }
+
     public Phone Type(string target, string text)
     {
         Assert.Null(Host.Type(target, text));

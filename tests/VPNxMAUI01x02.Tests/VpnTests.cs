@@ -21,7 +21,7 @@ public class VpnTests
         Assert.Contains("版本 1.0.0", drawer);
         Assert.Equal(3, phone.Get<VpnControlViewModel>().AvailableVpsNodes.Count);
 
-        phone.Host.Do("back");
+        phone.Back();
         Assert.Contains("请先购买套餐", phone.Tap("BtnLabel"));
         Assert.Empty(phone.Server.Slots);
     }
