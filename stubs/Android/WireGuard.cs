@@ -17,6 +17,9 @@ namespace Com.Wireguard.Android.Backend
         readonly global::Android.Content.Context _context = context;
         ITunnel? _up;
 
+        /// <summary>The tunnel that is up on this device, for the status bar's VPN key.</summary>
+        public static string? TunnelUp { get; private set; }
+
         /// <summary>How many of the next SetState(Up) calls time out, as a device that does not answer; set only by tests.</summary>
         public static int TimeoutsAhead { get; set; }
 
@@ -33,10 +36,12 @@ namespace Com.Wireguard.Android.Backend
                 if (_up != null && _up != tunnel)
                     SetState(_up, ITunnel.State.Down, null);
                 _up = tunnel;
+                TunnelUp = tunnel.Name;
             }
             else if (_up == tunnel)
             {
                 _up = null;
+                TunnelUp = null;
             }
             tunnel.OnStateChange(state);
             return state;

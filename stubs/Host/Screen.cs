@@ -18,6 +18,8 @@ public sealed partial class AppHost
         var text = new StringBuilder();
         var page = TopPage();
         var live = Dialogs.Count == 0;
+        if (Com.Wireguard.Android.Backend.GoBackend.TunnelUp is { } tunnel)
+            text.AppendLine($"[状态栏] 🔑 VPN 已连接：{tunnel}");
         text.AppendLine($"══ {page.GetType().Name} {page.Title} ══");
         var names = page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
             .Where(f => typeof(Element).IsAssignableFrom(f.FieldType) && f.GetValue(page) != null)
@@ -107,8 +109,8 @@ public sealed partial class AppHost
     /// <summary>A target by its number on the last screen, else by x:Name or text on the screen now.</summary>
     object? Find(string key)
     {
-        if (int.TryParse(key, out var n))
-            return n >= 1 && n <= _targets.Count ? _targets[n - 1].Target : null;
+        if (int.TryParse(key, out var n) && n >= 1 && n <= _targets.Count)
+            return _targets[n - 1].Target;
         Render();
         return _targets.FirstOrDefault(t => t.Keys.Contains(key)).Target;
     }
