@@ -68,10 +68,8 @@ namespace VPNxMAUI01x02.Models
         public string Password { get; set; } = "";
     }
 
-    public class RegisterRequest
+    public class RegisterRequest : LoginRequest
     {
-        public string Username { get; set; } = "";
-        public string Password { get; set; } = "";
     }
 
     public class ForgotPasswordRequest
@@ -91,8 +89,7 @@ namespace VPNxMAUI01x02.Models
         public string SlotId { get; set; } = "";
     }
 
-    public class ReleaseSlotRequest
+    public class ReleaseSlotRequest : HeartbeatRequest
     {
-        public string SlotId { get; set; } = "";
     }
 }

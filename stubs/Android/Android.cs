@@ -119,6 +119,7 @@ namespace Java.Lang
 
 namespace Java.Lang.Reflect
 {
+    /// <summary>Only so that the namespace the app imports exists.</summary>
     public class Method;
 }
 

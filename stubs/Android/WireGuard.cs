@@ -53,90 +53,64 @@ namespace Com.Wireguard.Config
 {
     static class Parse
     {
-        public static byte[] Key(string? text)
+        public static void Key(string? text)
         {
-            var bytes = new byte[32];
-            if (!Convert.TryFromBase64String(text?.Trim() ?? "", bytes, out var n) || n != 32)
+            if (!Convert.TryFromBase64String(text?.Trim() ?? "", new byte[32], out var n) || n != 32)
                 throw new FormatException($"Invalid key: {text}");
-            return bytes;
         }
 
-        public static string[] List(string? text) =>
-            (text ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        /// <summary>Parses each entry of a comma-separated list.</summary>
+        public static void Each(string? list, Action<string> parse)
+        {
+            foreach (var entry in (list ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+                parse(entry);
+        }
 
         public static IPAddress Address(string text) =>
             IPAddress.TryParse(text, out var ip) ? ip : throw new FormatException($"Invalid address: {text}");
 
-        public static (IPAddress, int) Network(string text)
+        /// <summary>An address with an optional /prefix, as in Address and AllowedIPs.</summary>
+        public static void Network(string text)
         {
             var parts = text.Split('/');
-            var ip = Address(parts[0]);
-            var max = ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128;
+            var max = Address(parts[0]).AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128;
             if (parts.Length > 2 || parts.Length == 2 && !(int.TryParse(parts[1], out var p) && p >= 0 && p <= max))
                 throw new FormatException($"Invalid network: {text}");
-            return (ip, parts.Length == 2 ? int.Parse(parts[1]) : max);
         }
     }
 
     public class Config
     {
-        public Interface Interface { get; private init; } = null!;
-        public IReadOnlyList<Peer> Peers { get; private init; } = [];
-
         public class Builder
         {
             Interface? _interface;
-            readonly List<Peer> _peers = [];
 
             public Builder SetInterface(Interface value) { _interface = value; return this; }
-            public Builder AddPeer(Peer peer) { _peers.Add(peer); return this; }
-
-            public Config Build() => new()
-            {
-                Interface = _interface ?? throw new FormatException("Config has no interface"),
-                Peers = _peers,
-            };
+            public Builder AddPeer(Peer peer) => this;
+            public Config Build() => _interface != null ? new() : throw new FormatException("Config has no interface");
         }
     }
 
     public class Interface
     {
-        public byte[] PrivateKey { get; private init; } = [];
-        public IReadOnlyList<(IPAddress, int)> Addresses { get; private init; } = [];
-        public IReadOnlyList<IPAddress> DnsServers { get; private init; } = [];
-
         public class Builder
         {
-            byte[]? _key;
-            List<(IPAddress, int)> _addresses = [];
-            List<IPAddress> _dns = [];
+            bool _hasKey;
 
-            public Builder ParsePrivateKey(string privateKey) { _key = Parse.Key(privateKey); return this; }
-            public Builder ParseAddresses(string addresses) { _addresses = Parse.List(addresses).Select(Parse.Network).ToList(); return this; }
-            public Builder ParseDnsServers(string dnsServers) { _dns = Parse.List(dnsServers).Select(Parse.Address).ToList(); return this; }
-
-            public Interface Build() => new()
-            {
-                PrivateKey = _key ?? throw new FormatException("Interface has no private key"),
-                Addresses = _addresses,
-                DnsServers = _dns,
-            };
+            public Builder ParsePrivateKey(string privateKey) { Parse.Key(privateKey); _hasKey = true; return this; }
+            public Builder ParseAddresses(string addresses) { Parse.Each(addresses, Parse.Network); return this; }
+            public Builder ParseDnsServers(string dnsServers) { Parse.Each(dnsServers, d => Parse.Address(d)); return this; }
+            public Interface Build() => _hasKey ? new() : throw new FormatException("Interface has no private key");
         }
     }
 
     public class Peer
     {
-        public byte[] PublicKey { get; private init; } = [];
-        public (string Host, int Port)? Endpoint { get; private init; }
-        public IReadOnlyList<(IPAddress, int)> AllowedIps { get; private init; } = [];
-
         public class Builder
         {
-            byte[]? _key;
-            (string, int)? _endpoint;
-            List<(IPAddress, int)> _allowed = [];
+            bool _hasKey;
 
-            public Builder ParsePublicKey(string publicKey) { _key = Parse.Key(publicKey); return this; }
+            public Builder ParsePublicKey(string publicKey) { Parse.Key(publicKey); _hasKey = true; return this; }
 
             public Builder ParseEndpoint(string endpoint)
             {
@@ -145,18 +119,11 @@ namespace Com.Wireguard.Config
                 if (host.Length == 0 || Uri.CheckHostName(host) == UriHostNameType.Unknown
                     || !int.TryParse(endpoint[(colon + 1)..], out var port) || port is < 1 or > 65535)
                     throw new FormatException($"Invalid endpoint: {endpoint}");
-                _endpoint = (host, port);
                 return this;
             }
 
-            public Builder ParseAllowedIPs(string allowedIps) { _allowed = Parse.List(allowedIps).Select(Parse.Network).ToList(); return this; }
-
-            public Peer Build() => new()
-            {
-                PublicKey = _key ?? throw new FormatException("Peer has no public key"),
-                Endpoint = _endpoint,
-                AllowedIps = _allowed,
-            };
+            public Builder ParseAllowedIPs(string allowedIps) { Parse.Each(allowedIps, Parse.Network); return this; }
+            public Peer Build() => _hasKey ? new() : throw new FormatException("Peer has no public key");
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.Animations;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Handlers;
 using Animation = Microsoft.Maui.Animations.Animation;
 
@@ -225,8 +226,8 @@ sealed class HostServices(IServiceProvider app, AppHost host) : IServiceProvider
 
     public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
     {
-        "Microsoft.Maui.Controls.DisplayAlert" => host.ShowAlert,
-        "Microsoft.Maui.Controls.DisplayActionSheet" => host.ShowActionSheet,
+        "Microsoft.Maui.Controls.DisplayAlert" => (Func<Page, AlertArguments, Task<bool>>)host.ShowAlert,
+        "Microsoft.Maui.Controls.DisplayActionSheet" => (Func<Page, ActionSheetArguments, Task<string>>)host.ShowActionSheet,
         _ => (app as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey),
     };
 

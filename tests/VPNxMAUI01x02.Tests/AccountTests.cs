@@ -5,18 +5,10 @@ namespace VPNxMAUI01x02.Tests;
 
 public class AccountTests
 {
-    static async Task<Phone> SignedInAsync(string username, bool paid = false)
-    {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync(username, paid);
-        phone.LogIn(username);
-        return phone;
-    }
-
     [Fact]
     public async Task Packages_Listed_CancelOpensNothing_PayOpensTheOrdersPage()
     {
-        var phone = await SignedInAsync("pat");
+        var phone = await Phone.SignedInAsync("pat");
 
         var list = phone.Tap("续费");
         Assert.Contains("月度会员", list);
@@ -36,7 +28,7 @@ public class AccountTests
     [Fact]
     public async Task Packages_RefusedOrderAndEmptyList()
     {
-        var phone = await SignedInAsync("rita");
+        var phone = await Phone.SignedInAsync("rita");
         phone.Tap("续费");
         phone.Server.Packages.Clear();
 
@@ -52,7 +44,7 @@ public class AccountTests
     [Fact]
     public async Task Profile_FromDrawer_ShowsAccount()
     {
-        var phone = await SignedInAsync("quinn", paid: true);
+        var phone = await Phone.SignedInAsync("quinn", paid: true);
         phone.Tap("MenuBtn");
 
         var screen = phone.Tap("quinn");
@@ -65,7 +57,7 @@ public class AccountTests
     [Fact]
     public async Task LogOut_CancelKeepsSession_ConfirmShowsLoginWithoutToken()
     {
-        var phone = await SignedInAsync("sam");
+        var phone = await Phone.SignedInAsync("sam");
         phone.Tap("MenuBtn");
 
         phone.Tap("退出登录");
@@ -81,7 +73,7 @@ public class AccountTests
     [Fact]
     public async Task Drawer_ComingSoon_Renew_AndBackButton()
     {
-        var phone = await SignedInAsync("tom");
+        var phone = await Phone.SignedInAsync("tom");
 
         phone.Tap("MenuBtn");
         Assert.Contains("即将开放", phone.Tap("推荐有奖"));

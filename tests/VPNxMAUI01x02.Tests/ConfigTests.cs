@@ -17,9 +17,7 @@ public class ConfigTests
     /// <summary>Signed in, on the configs tab, with <paramref name="configs"/> stored beforehand.</summary>
     static async Task<Phone> OnConfigsTabAsync(string username, params WireGuardConfig[] configs)
     {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync(username);
-        phone.LogIn(username);
+        var phone = await Phone.SignedInAsync(username);
         foreach (var config in configs)
             await phone.Get<WireGuardConfigStore>().AddAsync(config);
         phone.Tap("我的配置");

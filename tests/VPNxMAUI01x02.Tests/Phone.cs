@@ -70,12 +70,19 @@ sealed class Phone
     public string LogIn(string username, string password = "secret1") =>
         Type("UsernameEntry", username).Type("PasswordEntry", password).Tap("LoginBtn");
 
+    /// <summary>A new phone, signed in through the login page as a new user.</summary>
+    public static async Task<Phone> SignedInAsync(string username, bool paid = false)
+    {
+        var phone = await StartAsync();
+        await phone.SignUpAsync(username, paid);
+        phone.LogIn(username);
+        return phone;
+    }
+
     /// <summary>Signs in a new paid user and connects, allowing the VPN when asked.</summary>
     public static async Task<Phone> ConnectedAsync(string username)
     {
-        var phone = await StartAsync();
-        await phone.SignUpAsync(username, paid: true);
-        phone.LogIn(username);
+        var phone = await SignedInAsync(username, paid: true);
         if (phone.Tap("开启 闪连").Contains("需要 VPN 权限"))
             phone.Tap("确定");
         Assert.Contains("已连接 · 点击断开", phone.Tap("开启 闪连"));

@@ -62,9 +62,7 @@ public class SignInTests
     [Fact]
     public async Task SessionRejected_OnLoadedPage_ClearsTokenAndShowsLogin()
     {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync("grace");
-        phone.LogIn("grace");
+        var phone = await Phone.SignedInAsync("grace");
 
         phone.Server.Tokens.Clear();
         phone.Tap("我的配置");

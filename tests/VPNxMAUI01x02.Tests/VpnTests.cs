@@ -11,9 +11,7 @@ public class VpnTests
     [Fact]
     public async Task LoadsAccount_WithoutSubscription_AsksToBuyAndFetchesNoNode()
     {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync("ivan");
-        phone.LogIn("ivan");
+        var phone = await Phone.SignedInAsync("ivan");
 
         var drawer = phone.Tap("MenuBtn");
         Assert.Contains("ivan", drawer);
@@ -29,9 +27,7 @@ public class VpnTests
     [Fact]
     public async Task Connect_AsksPermissionOnce_ThenTunnelUpWithHeartbeat()
     {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync("judy", paid: true);
-        phone.LogIn("judy");
+        var phone = await Phone.SignedInAsync("judy", paid: true);
 
         Assert.Contains("需要 VPN 权限", phone.Tap("BtnLabel"));
         phone.Tap("确定");
@@ -76,9 +72,7 @@ public class VpnTests
     [Fact]
     public async Task ChosenRegion_SurvivesRestart_AndIsWhereTheNextConnectGoes()
     {
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync("mia", paid: true);
-        phone.LogIn("mia");
+        var phone = await Phone.SignedInAsync("mia", paid: true);
         phone.Tap("MenuBtn");
         phone.Tap("变更国家和地区");
         phone.Tap("洛杉矶 (美国)");
@@ -96,9 +90,7 @@ public class VpnTests
     public async Task TunnelFailures_ShowErrorUI()
     {
         // The device does not answer twice: TrySetStateUp gives up after its retry.
-        var phone = await Phone.StartAsync();
-        await phone.SignUpAsync("ned", paid: true);
-        phone.LogIn("ned");
+        var phone = await Phone.SignedInAsync("ned", paid: true);
         phone.Tap("BtnLabel");
         phone.Tap("确定");
         GoBackend.TimeoutsAhead = 2;
