@@ -1,9 +1,7 @@
 // Stand-in for the Android host: starts the app as Android's MainApplication does
 // (MauiProgram.CreateMauiApp), then plays the platform and shows the screen as text.
 using System.Reflection;
-using System.Text;
 using Microsoft.Maui.Controls.Internals;
-using VPNxMAUI01x02.Services;
 
 namespace VPNxMAUI01x02.Host;
 
