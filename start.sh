@@ -10,7 +10,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
 dotnet build stubs/Host -p:AndroidStub=true -nologo -v q >/dev/null
 if ! listening; then
     dotnet build stubs/ApiServer -nologo -v q >/dev/null
-    dotnet stubs/ApiServer/bin/Debug/net10.0/ApiServer.dll --urls "http://127.0.0.1:$port" "$@" &
+    dotnet stubs/ApiServer/bin/Debug/net10.0/ApiServer.dll --urls "http://127.0.0.1:$port" "$@" >&2 &
     echo "API 替身在 127.0.0.1:$port 运行（进程 $!，停止：kill $!）"
     until listening; do sleep 0.2; done
 fi
