@@ -115,7 +115,7 @@ namespace Com.Wireguard.Config
             public Builder ParseEndpoint(string endpoint)
             {
                 var colon = endpoint.LastIndexOf(':');
-                var host = colon > 0 ? endpoint[..colon].Trim('[', ']') : "";
+                var host = colon > 0 ? endpoint[..colon] : "";
                 if (host.Length == 0 || Uri.CheckHostName(host) == UriHostNameType.Unknown
                     || !int.TryParse(endpoint[(colon + 1)..], out var port) || port is < 1 or > 65535)
                     throw new FormatException($"Invalid endpoint: {endpoint}");

@@ -62,13 +62,19 @@ public class ConfigTests
     }
 
     [Fact]
-    public async Task Select_StartsTunnel_MalformedKeyAlertsAndSetsError()
+    public async Task Select_StartsTunnel_IPv6Endpoint_MalformedKeyAlertsAndSetsError()
     {
-        var phone = await OnConfigsTabAsync("wes", Config("好的", Key()), Config("坏的", "not-a-key"));
+        var v6 = Config("六号", Key());
+        v6.Endpoint = "[2001:db8::1]:51820";
+        var phone = await OnConfigsTabAsync("wes", Config("好的", Key()), v6, Config("坏的", "not-a-key"));
 
         phone.Tap("好的");
         Assert.Equal(ProxyStatus.Running, phone.Get<IProxyService>().Status);
         Assert.Contains("========== 好的 已连接 ==========", File.ReadAllText(FileLogger.TodayLogPath));
+
+        phone.Tap("六号");
+        Assert.Equal(ProxyStatus.Running, phone.Get<IProxyService>().Status);
+        Assert.Contains("正在连接 六号 ([2001:db8::1]:51820)", File.ReadAllText(FileLogger.TodayLogPath));
 
         var screen = phone.Tap("坏的");
         Assert.Contains("连接失败", screen);

@@ -4,6 +4,7 @@ using Android.Net;
 using Com.Wireguard.Android.Backend;
 using VPNxMAUI01x02.Services;
 using Com.Wireguard.Config;
+using System.Net;
 using Java.Lang;
 using Java.Lang.Reflect;
 using VPNxMAUI01x02.Models;
@@ -55,9 +56,8 @@ namespace VPNxMAUI01x02.Platforms.Android.Services
                     await StopInternalAsync();
 
                 Status = ProxyStatus.Starting;
-                // Only the host part of Endpoint is kept and EndpointPort supplies the port; an
-                // IPv6 literal would be cut at its first colon.
-                var serverIp = config.Endpoint.Split(':')[0];
+                // Only the host part of Endpoint is kept and EndpointPort supplies the port.
+                var serverIp = EndpointHost(config.Endpoint);
                 FileLogger.Write("WG", $"正在连接 {config.Name} ({serverIp}:{config.EndpointPort})");
 
                 var wgConfig = BuildConfig(config);
@@ -195,7 +195,7 @@ namespace VPNxMAUI01x02.Platforms.Android.Services
 
             var peerBuilder = new Peer.Builder()
                 .ParsePublicKey(cfg.PublicKey)
-                .ParseEndpoint($"{cfg.Endpoint.Split(':')[0]}:{cfg.EndpointPort}")
+                .ParseEndpoint($"{EndpointHost(cfg.Endpoint)}:{cfg.EndpointPort}")
                 .ParseAllowedIPs(cfg.AllowedIPs);
 
             var config = new Config.Builder()
@@ -205,6 +205,14 @@ namespace VPNxMAUI01x02.Platforms.Android.Services
 
             return config;
         }
+
+        /// <summary>
+        /// The host part of an endpoint: an IPv6 literal, bracketed or bare, is kept whole in
+        /// brackets; otherwise whatever follows a colon is dropped.
+        /// </summary>
+        private static string EndpointHost(string endpoint) =>
+            IPEndPoint.TryParse(endpoint, out var ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+                ? $"[{ip.Address}]" : endpoint.Split(':')[0];
 
         /// <summary>
         /// Extends Java.Lang.Object so the Java backend can hold and call this object.
