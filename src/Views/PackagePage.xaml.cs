@@ -25,6 +25,7 @@ public partial class PackagePage : ContentPage
     async Task LoadPackagesAsync()
     {
         LoadingIndicator.IsVisible = true;
+        EmptyLabel.IsVisible = false;
         // Clears old cards first so repeated loads do not duplicate entries.
         PackageList.Children.Clear();
 
@@ -34,8 +35,7 @@ public partial class PackagePage : ContentPage
             // A non-200 code, null data or an empty list all show the same empty label.
             if (result?.Code != 200 || result.Data == null || result.Data.Count == 0)
             {
-                // The empty label is never hidden again here, and its text stays as the network
-                // error message once a load has failed.
+                EmptyLabel.Text = "暂无可用套餐";
                 EmptyLabel.IsVisible = true;
                 return;
             }

@@ -1,3 +1,4 @@
+using VPNxMAUI01x02.Services;
 using VPNxMAUI01x02.ViewModels;
 using Xunit;
 
@@ -26,10 +27,11 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task Packages_RefusedOrderAndEmptyList()
+    public async Task Packages_RefusedOrder_EmptyList_ThenLoadedOnReappearing()
     {
         var phone = await Phone.SignedInAsync("rita");
         phone.Tap("续费");
+        var packages = phone.Server.Packages.ToList();
         phone.Server.Packages.Clear();
 
         var refused = phone.Tap("购买");
@@ -39,6 +41,15 @@ public class AccountTests
         phone.Back();
 
         Assert.Contains("暂无可用套餐", phone.Tap("续费"));
+
+        // The session runs out while the page shows; signing in again brings the same page back.
+        phone.Server.Packages.AddRange(packages);
+        phone.Server.Tokens.Clear();
+        await phone.Get<ApiClient>().GetProfileAsync();
+        phone.Host.Settle();
+        var screen = phone.LogIn("rita");
+        Assert.Contains("月度会员", screen);
+        Assert.DoesNotContain("暂无可用套餐", screen);
     }
 
     [Fact]
