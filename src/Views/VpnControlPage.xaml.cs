@@ -69,11 +69,11 @@ namespace VPNxMAUI01x02.Views
             base.OnAppearing();
             var window = Platform.CurrentActivity?.Window;
             // Colours the Android status bar to match the left end of the header gradient.
-            if (window != null && (int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (window != null && Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 window.AddFlags(Android.Views.WindowManagerFlags.DrawsSystemBarBackgrounds);
                 window.SetStatusBarColor(Android.Graphics.Color.ParseColor("#FF5252"));
-                window.DecorView.SystemUiVisibility = (Android.Views.StatusBarVisibility)(int)(Android.Views.SystemUiFlags.LayoutStable);
+                window.DecorView.SystemUiVisibility = (Android.Views.StatusBarVisibility)Android.Views.SystemUiFlags.LayoutStable;
             }
 
             if (!_isLoadingData)
