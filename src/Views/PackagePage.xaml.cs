@@ -159,11 +159,10 @@ public partial class PackagePage : ContentPage
                 await Launcher.OpenAsync(new Uri(payUrl));
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // The exception is discarded; every failure, including a launcher failure, is shown as
             // a network error.
-            _ = ex;
             await DisplayAlert("错误", "网络错误，请检查连接", "确定");
         }
     }

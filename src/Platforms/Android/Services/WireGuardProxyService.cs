@@ -198,12 +198,10 @@ namespace VPNxMAUI01x02.Platforms.Android.Services
                 .ParseEndpoint($"{EndpointHost(cfg.Endpoint)}:{cfg.EndpointPort}")
                 .ParseAllowedIPs(cfg.AllowedIPs);
 
-            var config = new Config.Builder()
+            return new Config.Builder()
                 .SetInterface(ifaceBuilder.Build())
                 .AddPeer(peerBuilder.Build())
                 .Build();
-
-            return config;
         }
 
         /// <summary>
